@@ -83,7 +83,7 @@ namespace CydaLix.PINsafeTools
                         url += "/image.asp";
                         break;
                     case ServerType.ISA:
-                        url += "PINsafeISAFilter.dll";
+                        url += "/PINsafeISAFilter.dll";
                         break;
                 }
                 return url;
