@@ -120,6 +120,20 @@ namespace CydaLix.PINsafeTools
         }
 
         /// <summary>
+        /// Creates any missing level through OpenKey, then opens the same key read-only. Under
+        /// Mono, two writable keys to one path share a handle, so a setter that writes through its
+        /// own loader would close a writable key held here; a read-only key stays open.
+        /// </summary>
+        private static RegistryKey OpenReadOnlyKey()
+        {
+            using (RegistryKey key = OpenKey())
+            {
+                if (key == null) return null;
+            }
+            return Registry.CurrentUser.OpenSubKey(SOFTWARE + "\\" + CYDALIX + "\\" + PINSAFE_TASKBAR, false);
+        }
+
+        /// <summary>
         /// Writes the top-level values first, then the ordered server name list, then one subkey
         /// per server. LoadSettings reads back only the subkeys whose names appear in the Servers
         /// list.
@@ -293,7 +307,7 @@ namespace CydaLix.PINsafeTools
 
         public void LoadSettings(Settings settings)
         {
-            using (RegistryKey key = OpenKey())
+            using (RegistryKey key = OpenReadOnlyKey())
             {
                 if (key == null) return;
                 // Read before Clear, because Clear empties only the server list.
