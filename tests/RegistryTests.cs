@@ -8,14 +8,19 @@ namespace CydaLix.PINsafeTools.Tests
 {
     /// <summary>
     /// Every test that touches the registry stands here, so that xunit runs them one at a time.
-    /// Each starts from a cleared tree.
+    /// Each starts from a cleared tree and clears it when done.
     /// </summary>
-    public class RegistryTests
+    public class RegistryTests : IDisposable
     {
         private static readonly string ParentPath = @"Software\" + LoaderConstant("CYDALIX");
         private static readonly string KeyPath = ParentPath + @"\" + LoaderConstant("PINSAFE_TASKBAR");
 
         public RegistryTests()
+        {
+            new Settings().DeleteSettings();
+        }
+
+        public void Dispose()
         {
             new Settings().DeleteSettings();
         }
