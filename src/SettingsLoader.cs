@@ -258,17 +258,20 @@ namespace CydaLix.PINsafeTools
             using (RegistryKey software = GetSoftwareKey())
             {
                 if (software == null) return;
-                RegistryKey key = software.OpenSubKey(CYDALIX, true);
-                if (key == null) return;
-                key.DeleteSubKeyTree(PINSAFE_TASKBAR);
-                // Checked after the tree is removed, so the CydaLix key is deleted only when it
-                // holds no other subkeys or values.
-                bool emptySecure = (key.SubKeyCount == 0 && key.ValueCount == 0);
-                // Closed before the parent deletes it.
-                key.Close();
-                if (emptySecure)
+                using (RegistryKey key = software.OpenSubKey(CYDALIX, true))
                 {
-                    software.DeleteSubKey(CYDALIX);
+                    if (key == null) return;
+                    // A missing tree is not an error, so Clear can run on a first start or twice.
+                    key.DeleteSubKeyTree(PINSAFE_TASKBAR, false);
+                    // Checked after the tree is removed, so the CydaLix key is deleted only when it
+                    // holds no other subkeys or values.
+                    bool emptySecure = (key.SubKeyCount == 0 && key.ValueCount == 0);
+                    // Closed before the parent deletes it.
+                    key.Close();
+                    if (emptySecure)
+                    {
+                        software.DeleteSubKey(CYDALIX);
+                    }
                 }
             }
         }
@@ -286,9 +289,10 @@ namespace CydaLix.PINsafeTools
                 // accept either a name or a DWORD.
                 serverKey.SetValue(CONNECTION_TYPE, serverSet.ConnectionType);
                 serverKey.SetValue(SERVER, serverSet.Server);
-                // Port and Path are strings and are read back with string casts.
-                serverKey.SetValue(PORT, serverSet.Port);
-                serverKey.SetValue(PATH, serverSet.Path);
+                // Port and Path are strings and are read back with string casts. The older layout
+                // can load them as null, which SetValue refuses, so null is stored as "".
+                serverKey.SetValue(PORT, serverSet.Port ?? "");
+                serverKey.SetValue(PATH, serverSet.Path ?? "");
                 serverKey.SetValue(SSL_ENABLED, serverSet.SslEnabled ? 1 : 0);
                 serverKey.SetValue(USE_AUTOMATIC_PROXY, serverSet.UseAutomaticProxy ? 1 : 0);
                 // A proxy is kept only when it is configured manually. In every other case the
@@ -519,32 +523,32 @@ namespace CydaLix.PINsafeTools
         }
 
         /// <summary>
-        /// Clears the in-memory servers before touching the registry. DeleteValue without a flag
-        /// throws ArgumentException for a missing value, so every named value must exist.
+        /// Clears the in-memory servers before touching the registry. A named value that is
+        /// missing is skipped, as either layout may lack some of them.
         /// </summary>
         public void DeleteSettings(Settings settings)
         {
             using (RegistryKey key = OpenKey())
             {
                 settings.Clear();
-                key.DeleteValue(USERNAME);
-                key.DeleteValue(PERMIT_SELF_SIGNED);
-                key.DeleteValue(POSITIVE_ID_ENABLED);
+                key.DeleteValue(USERNAME, false);
+                key.DeleteValue(PERMIT_SELF_SIGNED, false);
+                key.DeleteValue(POSITIVE_ID_ENABLED, false);
                 // Read before the list value itself is deleted, to decide which layout to remove.
                 string[] keys = (string[]) key.GetValue(SERVERS, null);
-                key.DeleteValue(SERVERS);
+                key.DeleteValue(SERVERS, false);
                 if (keys == null || keys.Length == 0)
                 {
-                    key.DeleteValue(CONNECTION_TYPE);
-                    key.DeleteValue(SERVER);
-                    key.DeleteValue(DIRECT_PORT);
-                    key.DeleteValue(DIRECT_PATH);
-                    key.DeleteValue(IIS_PORT);
-                    key.DeleteValue(IIS_PATH);
-                    key.DeleteValue(ISA_PORT);
-                    key.DeleteValue(PROXIED_PORT);
-                    key.DeleteValue(PROXIED_PATH);
-                    key.DeleteValue(SSL_ENABLED);
+                    key.DeleteValue(CONNECTION_TYPE, false);
+                    key.DeleteValue(SERVER, false);
+                    key.DeleteValue(DIRECT_PORT, false);
+                    key.DeleteValue(DIRECT_PATH, false);
+                    key.DeleteValue(IIS_PORT, false);
+                    key.DeleteValue(IIS_PATH, false);
+                    key.DeleteValue(ISA_PORT, false);
+                    key.DeleteValue(PROXIED_PORT, false);
+                    key.DeleteValue(PROXIED_PATH, false);
+                    key.DeleteValue(SSL_ENABLED, false);
                 }
                 else
                 {

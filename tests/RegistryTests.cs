@@ -148,8 +148,7 @@ namespace CydaLix.PINsafeTools.Tests
             }
         }
 
-        [Fact]
-        public void OlderLayoutLoadsAsOneDefaultServer()
+        private static void WriteOlderLayout()
         {
             using (RegistryKey key = OpenKey())
             {
@@ -162,11 +161,29 @@ namespace CydaLix.PINsafeTools.Tests
                 }
                 key.SetValue("SSLEnabled", 0);
             }
+        }
+
+        [Fact]
+        public void OlderLayoutLoadsAsOneDefaultServerAndSavesWithoutItsPortAndPath()
+        {
+            WriteOlderLayout();
             var settings = new Settings();
             settings.Load();
             Assert.Equal(new[] { "default" }, settings.ServerNames);
             Assert.Equal(ServerType.IIS, settings[0].ConnectionType);
             Assert.Equal("http://old.example:IIS-port/IIS-path", settings[0].Url);
+
+            using (RegistryKey key = OpenKey())
+            {
+                key.DeleteValue("IISPort");
+                key.DeleteValue("IISPath");
+            }
+            settings.Load();
+            settings.Save();
+            var loaded = new Settings();
+            loaded.Load();
+            Assert.Equal(new[] { "default" }, loaded.ServerNames);
+            Assert.Equal("http://old.example:/", loaded[0].Url);
         }
 
         [Fact]
@@ -198,7 +215,7 @@ namespace CydaLix.PINsafeTools.Tests
         }
 
         [Fact]
-        public void DeleteRemovesNamedValuesAndServerKeysAndThrowsForAMissingValue()
+        public void DeleteRemovesNamedValuesAndServerKeysOfEitherLayout()
         {
             Settings settings = Sample();
             settings.Save();
@@ -210,7 +227,15 @@ namespace CydaLix.PINsafeTools.Tests
                 Assert.Null(key.GetValue("Servers"));
                 Assert.Equal(0, key.SubKeyCount);
             }
-            Assert.Throws<ArgumentException>(() => settings.Delete());
+
+            WriteOlderLayout();
+            settings.Delete();
+            using (RegistryKey key = OpenKey())
+            {
+                Assert.Null(key.GetValue("Server"));
+                Assert.Null(key.GetValue("IISPort"));
+                Assert.Null(key.GetValue("SSLEnabled"));
+            }
         }
 
         [Fact]
