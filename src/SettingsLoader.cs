@@ -103,9 +103,9 @@ namespace CydaLix.PINsafeTools
             using (RegistryKey softKey = GetSoftwareKey())
             {
                 if (softKey == null) return null;
-                using (RegistryKey securekey = softKey.CreateSubKey(CYDALIX))
+                using (RegistryKey cydalixKey = softKey.CreateSubKey(CYDALIX))
                 {
-                    return securekey == null ? null : securekey.CreateSubKey(PINSAFE_TASKBAR);
+                    return cydalixKey == null ? null : cydalixKey.CreateSubKey(PINSAFE_TASKBAR);
                 }
             }
         }
@@ -265,10 +265,10 @@ namespace CydaLix.PINsafeTools
                     key.DeleteSubKeyTree(PINSAFE_TASKBAR, false);
                     // Checked after the tree is removed, so the CydaLix key is deleted only when it
                     // holds no other subkeys or values.
-                    bool emptySecure = (key.SubKeyCount == 0 && key.ValueCount == 0);
+                    bool cydalixKeyEmpty = (key.SubKeyCount == 0 && key.ValueCount == 0);
                     // Closed before the parent deletes it.
                     key.Close();
-                    if (emptySecure)
+                    if (cydalixKeyEmpty)
                     {
                         software.DeleteSubKey(CYDALIX);
                     }
