@@ -389,7 +389,6 @@ namespace CydaLix.PINsafeTools
                 // find the server keys
                 string[] serverNames = (string[])key.GetValue(SERVERS, null);
 
-                ServerType type;
                 object typeObj;
                 ServerSettings svr;
                 // Without a Servers list, the older single-server values stored directly on the
