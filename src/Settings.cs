@@ -412,10 +412,9 @@ namespace CydaLix.PINsafeTools
             SerializeElement(root, HELP_URL, HelpUrl);
             SerializeElement(root, RESET_PIN_URL, ResetPinUrl);
             SerializeElement(root, SHOW_BORDER, ShowBorder);
-            double pc = imageScale * 100.0;
             // Uses the same percentage string format as the registry, for example 1.25 gives
             // "125".
-            SerializeElement(root, IMAGE_SCALE_PERCENT, pc.ToString("##0.##"));
+            SerializeElement(root, IMAGE_SCALE_PERCENT, (imageScale * 100.0).ToString("##0.##"));
             SerializeElement(root, PROGRAM_TO_RUN, ProgramToRun);
             SerializeElement(root, PROGRAM_RUN_TYPE, ProgramRunType);
             SerializeElement(root, PROGRAM_ARGUMENTS, ProgramArguments);

@@ -164,10 +164,9 @@ namespace CydaLix.PINsafeTools
                 // Stored as a percentage string rather than through SetValue, so it is always
                 // written. For example, a scale of 1.25 gives "125" and 0.3333 gives "33.33".
                 key.SetValue(IMAGE_SCALE_PERCENT, (settings.ImageScale * 100.0).ToString("##0.##"));
-                string[] servers = settings.ServerNames;
                 // Goes through SetValue as a multi-string; the array order becomes the server
                 // order on load.
-                SetValue(key, SERVERS, servers);
+                SetValue(key, SERVERS, settings.ServerNames);
                 foreach (ServerSettings svr in settings)
                 {
                     SaveServerSettings(key, svr);
